@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Wind
+{
+    /// <summary>
+    /// Button flavours: Primary, Plain, Danger.
+    /// </summary>
+    internal enum Kind { Primary, Plain, Danger }
+}
