@@ -2,7 +2,6 @@
  * Checks that Strings.Get answers in the UI culture's language, falls back to English, and that
  * every language answers every key.
  */
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
