@@ -71,8 +71,9 @@ namespace Wind {
       uninstall = args.Contains("--uninstall");
       demo = args.Contains("--demo");
       int at = Array.IndexOf(args, "--capture");
-      // The argument after --capture is the folder the screenshots are written to.
-      capture = at >= 0 ? args[at + 1] : null;
+      // The argument after --capture is the folder the screenshots are written to; a trailing
+      // --capture gives null.
+      capture = at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
       int pl = Array.IndexOf(args, "--payload");
       payloadFile = pl >= 0 && pl + 1 < args.Length ? args[pl + 1] : null;
       int at2 = Array.IndexOf(args, "--uninstall");
@@ -404,9 +405,9 @@ namespace Wind {
     /// to 96 percent, then 100.
     /// </summary>
     void RealInstall() {
+      // The installer is embedded; extract it to a temp file and run it silently.
+      string tempDir = null;
       try {
-        // The installer is embedded; extract it to a temp file and run it silently.
-        string tempDir = null;
         // A --payload file is run in place and no temp folder is made; otherwise the embedded
         // resource is copied into a uniquely named temp folder.
         string installer = payloadFile;
@@ -451,11 +452,6 @@ namespace Wind {
           double estimate = reinstall ? 1 - Math.Exp(-clock.Elapsed.TotalSeconds / 12) : Math.Min(1, (double)FolderSize(dir) / total);
           SetProgress(0.10 + 0.86 * estimate, Strings.Get(estimate > .9 ? "finishing" : "copying"));
         }
-        // The temp folder is removed only after the installer exits, and a failure to delete it is
-        // ignored.
-        if (tempDir != null)
-          try { Directory.Delete(tempDir, true); } catch (Exception) { }
-
         // The throw is caught below and becomes a retryable failure screen.
         if (child.ExitCode != 0 || !File.Exists(Path.Combine(dir, "Wind Client.exe"))) throw new Exception();
 
@@ -471,6 +467,11 @@ namespace Wind {
         Dispatcher.BeginInvoke(new Action(Installed));
       } catch (Exception) {
         Dispatcher.BeginInvoke(new Action(() => Fail(Strings.Get("errRun"), Start)));
+      } finally {
+        // The temp folder is removed once the installer has exited or failed to start, and a
+        // failure to delete it is ignored.
+        if (tempDir != null)
+          try { Directory.Delete(tempDir, true); } catch (Exception) { }
       }
     }
 

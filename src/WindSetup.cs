@@ -274,20 +274,22 @@ namespace Wind
         public event Action Changed;
         private readonly TranslateTransform knob = new TranslateTransform();
         private double mix;
+        private int run;
 
         public Switch(bool on)
         {
             On = on; Width = 54; Height = 32; CornerRadius = new CornerRadius(16); Cursor = Cursors.Hand;
             Child = new Ellipse { Width = 26, Height = 26, Fill = Brushes.White, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(3, 0, 0, 0), RenderTransform = knob };
             // mix holds the animated position from 0 to 1. A click during a transition starts the
-            // new spring from that point instead of jumping.
+            // new spring from that point instead of jumping, and the earlier spring stops painting.
             mix = on ? 1 : 0;
             Paint(mix);
             MouseLeftButtonUp += (s, e) => {
                 // On flips and Changed fires at once, before the animation finishes, so listeners
                 // read the new state without waiting.
                 On = !On;
-                Motion.Run(mix, On ? 1 : 0, Paint, 420, 26);
+                int mine = ++run;
+                Motion.Run(mix, On ? 1 : 0, v => { if (mine == run) Paint(v); }, 420, 26);
                 if (Changed != null) Changed();
             };
         }
