@@ -27,7 +27,7 @@ namespace Wind {
     /// <summary>
     /// Fixed window and root size; Capture renders at the same 900 by 560 pixels.
     /// </summary>
-    const double W = 900, H = 560;
+    const int W = 900, H = 560;
     readonly bool uninstall;
     readonly bool demo;
     readonly string targetDir;
@@ -182,8 +182,8 @@ namespace Wind {
         var move = new System.Windows.Media.TranslateTransform();
         leaving.RenderTransform = move;
         leaving.IsHitTestVisible = false;
-        Motion.Run(0, -50, v => move.X = v, 170, 26);
-        Motion.Run(1, 0, v => leaving.Opacity = Math.Max(0, v), 170, 26, 0, () => stage.Children.Remove(leaving));
+        Motion.Run(0, -50, v => move.X = v, Motion.Soft, Motion.SoftD);
+        Motion.Run(1, 0, v => leaving.Opacity = Math.Max(0, v), Motion.Soft, Motion.SoftD, 0, () => stage.Children.Remove(leaving));
       }
       stage.Children.Add(screen);
       current = screen;
@@ -656,7 +656,7 @@ namespace Wind {
         timer = new DispatcherTimerLite(2200, () => {
           // Stopped on its first tick, so each screen is saved exactly once before moving on.
           timer.Stop();
-          var bitmap = new RenderTargetBitmap(900, 560, 96, 96, PixelFormats.Pbgra32);
+          var bitmap = new RenderTargetBitmap(W, H, 96, 96, PixelFormats.Pbgra32);
           bitmap.Render(root);
           var encoder = new PngBitmapEncoder();
           encoder.Frames.Add(BitmapFrame.Create(bitmap));
