@@ -70,16 +70,16 @@ namespace Wind {
     public SetupWindow(string[] args) {
       uninstall = args.Contains("--uninstall");
       demo = args.Contains("--demo");
-      int at = Array.IndexOf(args, "--capture");
+      int captureAt = Array.IndexOf(args, "--capture");
       // The argument after --capture is the folder the screenshots are written to; a trailing
       // --capture gives null.
-      capture = at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
-      int pl = Array.IndexOf(args, "--payload");
-      payloadFile = pl >= 0 && pl + 1 < args.Length ? args[pl + 1] : null;
-      int at2 = Array.IndexOf(args, "--uninstall");
+      capture = captureAt >= 0 && captureAt + 1 < args.Length ? args[captureAt + 1] : null;
+      int payloadAt = Array.IndexOf(args, "--payload");
+      payloadFile = payloadAt >= 0 && payloadAt + 1 < args.Length ? args[payloadAt + 1] : null;
+      int uninstallAt = Array.IndexOf(args, "--uninstall");
       // --uninstall may be followed by a folder: "--uninstall C:\X" gives C:\X, while "--uninstall
       // --demo" or a trailing flag gives null.
-      targetDir = at2 >= 0 && at2 + 1 < args.Length && !args[at2 + 1].StartsWith("--") ? args[at2 + 1] : null;
+      targetDir = uninstallAt >= 0 && uninstallAt + 1 < args.Length && !args[uninstallAt + 1].StartsWith("--") ? args[uninstallAt + 1] : null;
       // Version text comes from an embedded resource, and is empty when the resource is absent.
       version = ReadText("version") ?? "";
       existing = FindExisting();

@@ -92,7 +92,7 @@ namespace Wind
         {
             // Clamping the frame time to 0.05 s keeps a stalled or first frame from advancing
             // springs by a large step and throwing them far past their target.
-            double now = Clock.Elapsed.TotalSeconds, total = Math.Min(now - last, 0.05);
+            double now = Clock.Elapsed.TotalSeconds, elapsed = Math.Min(now - last, 0.05);
             last = now;
             // The loop works on a snapshot copy. Removing finished items and Done callbacks that
             // call Run can then change Items without breaking the iteration.
@@ -100,13 +100,13 @@ namespace Wind
             {
                 // A frame that finishes the delay is still spent waiting, so the spring starts
                 // moving on the next frame.
-                if (it.Wait > 0) { it.Wait -= total; continue; }
+                if (it.Wait > 0) { it.Wait -= elapsed; continue; }
                 // Six substeps of semi-implicit Euler keep stiff springs stable. Velocity is
                 // updated first and the new velocity then moves the position. For example, a 16 ms
                 // frame is split into steps of about 2.7 ms.
                 for (int i = 0; i < 6; i++)
                 {
-                    double dt = total / 6;
+                    double dt = elapsed / 6;
                     it.Velocity += (-it.Stiffness * (it.Position - it.To) - it.Damping * it.Velocity) * dt;
                     it.Position += it.Velocity * dt;
                 }
