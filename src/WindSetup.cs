@@ -172,14 +172,13 @@ namespace Wind
                 canvas.Children.Add(new Path { Data = Geometry.Parse(a), Stroke = Brushes.White, StrokeThickness = 8,
                                                StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,
                                                StrokeLineJoin = PenLineJoin.Round });
-            var tile = new System.Windows.Controls.Border
+            return new System.Windows.Controls.Border
             {
                 Width = size, Height = size, CornerRadius = new CornerRadius(size * 0.24),
                 Background = new LinearGradientBrush(Color.FromRgb(92, 170, 255), Color.FromRgb(30, 124, 245), 90),
                 Padding = new Thickness(size * 0.14),
                 Child = new Viewbox { Child = canvas }
             };
-            return tile;
         }
 
         public static System.Windows.Controls.Image Picture(string name)
