@@ -231,10 +231,10 @@ namespace Wind
     {
         private readonly ScaleTransform scale = new ScaleTransform();
         /// <summary>
-        /// at holds the scale currently shown, so every new spring starts from where the last one
-        /// left the button.
+        /// shownScale holds the scale currently shown, so every new spring starts from where the last
+        /// one left the button.
         /// </summary>
-        private bool down; private double at = 1;
+        private bool down; private double shownScale = 1;
 
         public event Action Click;
 
@@ -263,7 +263,7 @@ namespace Wind
         {
             // Stiffness 500 with damping 24 gives a ratio of about 0.54, which makes a quick and
             // springy scale change.
-            Motion.Run(at, v, x => { at = x; scale.ScaleX = scale.ScaleY = x; }, 500, 24);
+            Motion.Run(shownScale, v, x => { shownScale = x; scale.ScaleX = scale.ScaleY = x; }, 500, 24);
         }
     }
 
